@@ -218,6 +218,7 @@ namespace SOLNOTEC.Devices
             tcp = null;
             queue?.Dispose();
             queue = null;
+            stopTimers();
             lock (received) received.Clear();
             isOnline = false;
             isLoggedIn = false;
@@ -408,7 +409,7 @@ namespace SOLNOTEC.Devices
                         onError?.Invoke("Login failed " + Address + "; invalid credential");
                         break;
                     case mVersion + 1:                              // 8121
-                        Version = new SOLNOTECScreenLogicReader(payload, 0).readString();
+                        Version = new SOLNOTECScreenLogicBuffer(payload, 0).readString();
                         refresh();
                         break;
                     case mConfig + 1:                               // 12533
@@ -441,6 +442,7 @@ namespace SOLNOTEC.Devices
                     // A pong after a period offline marks the tree available again, but only once
                     // it has been composed.
                     case 17:                                        // ponged
+                        answerTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                         if (isLoaded && !Controller.isAvailable)
                         {
                             setAvailable(true);
@@ -487,8 +489,11 @@ namespace SOLNOTEC.Devices
 
             // Only a fresh config rebuilds the parts; a status alone just updates values.
             if (reconfigured) refreshParts();
-            if (!Controller.isAvailable) setAvailable(true);
-            refresh();
+            // Coming back available is a change too, even when no value differs.
+            var back = !Controller.isAvailable;
+            if (back) setAvailable(true);
+            if (refreshValues() || back)
+                onUpdate?.Invoke(Controller);
         }
 
         /// <summary>Updates the values; announces onUpdate only on a change.</summary>
@@ -547,11 +552,11 @@ namespace SOLNOTEC.Devices
 
                 /// one part per configured circuit, then the equipment parts
                 var parts = new List<SOLNOTECBaseDevice>();
-                foreach (var circuit in Config.Circuits.Where(c => c.isPresent))
+                foreach (var circuit in Config.Circuits.Where(c => c.isShown))
                     parts.Add(composeCircuit(circuit, existing));
 
-                // The lights part is added when IntelliBrite is present or any circuit is present.
-                if (Config.hasIntelliBrite || Config.Circuits.Any(c => c.isPresent))
+                // The lights part is added when IntelliBrite is present or any circuit is a light.
+                if (Config.hasIntelliBrite || Config.Circuits.Any(c => c.isLight))
                     parts.Add(composeLights(existing));
 
                 parts.Add(composeAirTemperature(existing));        // air temperature, always
@@ -636,6 +641,9 @@ namespace SOLNOTEC.Devices
             // exists they start available.
             d.isAvailable = Controller?.isAvailable ?? true;
             d.Capabilities.poolPart.type = type;
+            // Values are added again by each compose, so a reused part starts empty.
+            d.Capabilities.poolPart.values.Clear();
+            d.Capabilities.poolPart.properties.Clear();
             return d;
         }
 
@@ -649,10 +657,6 @@ namespace SOLNOTEC.Devices
 
             var device = part(string.Format("B{0}", index), d + " Pump", SOLNOTECPoolPartPartType.FilterPump, existing);
             var poolPart = device.Capabilities.poolPart;
-            // Pump and heater clear their values each compose, so recomposing does not duplicate
-            // entries on a reused device.
-            poolPart.values.Clear();
-            poolPart.properties.Clear();
 
             // The pump is settable only when a config circuit matches the body's circuit id;
             // otherwise it shows the body's own status read-only.
@@ -671,8 +675,6 @@ namespace SOLNOTEC.Devices
         {
             var device = part(string.Format("H{0}", index), d + " Heater", SOLNOTECPoolPartPartType.Heater, existing);
             var poolPart = device.Capabilities.poolPart;
-            poolPart.values.Clear();
-            poolPart.properties.Clear();
 
             var target = poolPart.addValue("Target", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.SetpointTarget, null, true);
             target.units = units();
@@ -694,16 +696,15 @@ namespace SOLNOTEC.Devices
             slider.onSetText = text =>
             {
                 if (string.IsNullOrWhiteSpace(text)) return;
-                // Text selects a mode by its first letter, so the first mode with that initial
-                // wins; an unmatched letter gives key 0, which is Off.
-                var mode = arrange.FirstOrDefault(m => m.Value.Substring(0, 1) == text.Trim().Substring(0, 1)).Key;
+                // Text selects the mode of that name; an unmatched text gives key 0, which is Off.
+                var mode = arrange.FirstOrDefault(m => m.Value == text.Trim()).Key;
                 SetHeatMode(index, mode);
             };
 
             refreshers[device.ID] = () =>
             {
-                // Body 0 shows its setpoint and other bodies show the cool setpoint.
-                target.number = index == 0 ? Status.Bodies[index].Setpoint : Status.Bodies[index].CoolSetpoint;
+                // Each body shows its own setpoint, the one that SetSetpoint sets.
+                target.number = Status.Bodies[index].Setpoint;
                 // Temperature and heater indexes are clamped to the last entry, so a body beyond
                 // the list reuses the final reading.
                 actual.number = Status.Temperatures[Math.Min(index, Status.Temperatures.Count - 1)];
@@ -744,9 +745,9 @@ namespace SOLNOTEC.Devices
             slider.onSetText = text =>
             {
                 if (string.IsNullOrWhiteSpace(text)) return;
-                // Colors are chosen by first letter in dictionary order; an unmatched letter gives
-                // command 0, the same as the Off command.
-                int command = lightColors.FirstOrDefault(c => c.Value.Substring(0, 1) == text.Trim().Substring(0, 1)).Key;
+                // Colors are chosen by name; an unmatched text gives command 0, the same as the Off
+                // command.
+                int command = lightColors.FirstOrDefault(c => c.Value == text.Trim()).Key;
                 LightCommand(command);
             };
 

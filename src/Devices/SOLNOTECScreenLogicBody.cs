@@ -14,6 +14,7 @@ namespace SOLNOTEC.Devices
         int _setpoint = 0;
         int _coolSetpoint = 0;
         int _heatMode = 0;
+        bool _status = false;
 
         /// <summary>
         /// Filled field by field through the setters.
@@ -26,5 +27,14 @@ namespace SOLNOTEC.Devices
         public int Setpoint { get { return _setpoint; } set { _setpoint = value; } }
         public int CoolSetpoint { get { return _coolSetpoint;} set { _coolSetpoint = value; } }
         public int HeatMode { get { return _heatMode;} set { _heatMode = value; } }
+        /// <summary>
+        /// Whether the body's circuit is on, as the circuit records of the status reply say.
+        /// </summary>
+        public bool Status { get { return _status;} set { _status = value; } }
+        public bool IsHeating { get { return HeatState != 0; } }
+        /// <summary>
+        /// The body's circuit: 505 for the pool (type 0), 500 for the spa (type 1).
+        /// </summary>
+        public int CircuitId { get { return Type == 1 ? 500 : 505; } }
     }
 }

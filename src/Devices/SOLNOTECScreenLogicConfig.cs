@@ -40,10 +40,7 @@ namespace SOLNOTEC.Devices
         /// value is used as is.
         /// </summary>
         public int Flags { get { return (Equipment & 0xffff0000) != 0xffff0000 ? Equipment : Equipment & 0xffff; } }
-        /// <summary>
-        /// Mask 0x3 also matches the heat pump bit, so hasSolar is true whenever hasHeatPump is.
-        /// </summary>
-        public bool hasSolar { get { return (Flags & 0x3) != 0; } }                                                        // Solar
+        public bool hasSolar { get { return (Flags & 0x1) != 0; } }                                                        // Solar
         public bool hasHeatPump { get { return (Flags & 0x2) != 0; } }                                                     // Heat Pump
         /// <summary>
         /// Flags only keeps bit 16 when the top half is not all ones.
@@ -52,6 +49,13 @@ namespace SOLNOTEC.Devices
         public bool hasChlorinator { get { return (Flags & 0x4) != 0; } }                                                  // Chlorinator
         public bool hasIntelliBrite { get { return (Flags & 0x8) != 0 || (Flags & 0x4000) != 0; } }                        // Lights
         public bool hasIntelliChem { get { return (Flags & 0x8000) != 0; } }                                               // IntelliChem
+        /// <summary>
+        /// The heater, named for the heat source that the equipment bits name; never empty.
+        /// </summary>
+        public List<SOLNOTECScreenLogicHeater> Heaters
+        {
+            get { return new List<SOLNOTECScreenLogicHeater> { new SOLNOTECScreenLogicHeater(hasHeatPump ? "Heat Pump" : hasSolar ? "Solar" : "Heater") }; }
+        }
 
         public static SOLNOTECScreenLogicConfig
         parse(byte[] d)
@@ -94,7 +98,19 @@ namespace SOLNOTEC.Devices
 
         public override string ToString()
         {
-            return string.Format("{0} C:{1} Min:{2}.{3} Max:{4}.{5} Eq:{6} Crts:", ControllerId, isCelsius ? "Y" : "N", Min[0], Max[0], Min[1], Max[1], Equipment) + string.Join(", ", Circuits.Select(c => c.ToString()).ToArray());
+            return string.Format("{0} C:{1} Min:{2}.{3} Max:{4}.{5} Eq:{6} Crts:", ControllerId, isCelsius ? "Y" : "N", Min[0], Min[1], Max[0], Max[1], Equipment) + string.Join(", ", Circuits.Select(c => c.ToString()).ToArray());
         }
+    }
+
+    /// <summary>
+    /// A heater: Status is the text shown while its body heats.
+    /// </summary>
+    public class SOLNOTECScreenLogicHeater
+    {
+        readonly string _status;
+
+        public SOLNOTECScreenLogicHeater(string status) { _status = status; }
+
+        public string Status { get { return _status; } }
     }
 }

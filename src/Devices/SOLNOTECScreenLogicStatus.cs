@@ -14,6 +14,7 @@ namespace SOLNOTEC.Devices
         int _airTemp = 0;
         List<SOLNOTECScreenLogicBody> _bodies = new List<SOLNOTECScreenLogicBody>();
         Dictionary<int, bool> _circuits = new Dictionary<int, bool>();
+        List<SOLNOTECScreenLogicCircuitState> _circuitArray = new List<SOLNOTECScreenLogicCircuitState>();
         double _pH = 0;
         int _orp = 0;
         int _salt = 0;
@@ -30,6 +31,11 @@ namespace SOLNOTEC.Devices
         void _setBodies(List<SOLNOTECScreenLogicBody> b) { _bodies = b; }
         public Dictionary<int, bool> Circuits { get { return _circuits;} }
         void _setCircuits(Dictionary<int, bool> b) { _circuits = b; }
+        /// <summary>
+        /// Every circuit record of the reply, in order, with its colour.
+        /// </summary>
+        public List<SOLNOTECScreenLogicCircuitState> CircuitArray { get { return _circuitArray;} }
+        public List<int> Temperatures { get { return Bodies.Select(t => t.Temperature).ToList(); } }
         public double pH { get { return _pH;} }
         void _setPH(double b) { _pH = b; }
         public int ORP { get { return _orp;} }
@@ -68,9 +74,17 @@ namespace SOLNOTEC.Devices
             for(int i = 0; i < p && b.position() + 12 <= d.Length; i++) {
                 int id = b.readInt();
                 bool s = b.readInt() != 0;
-                b.skipBytes(4);
+                // The first of the four bytes after the state is the colour.
+                c.CircuitArray.Add(new SOLNOTECScreenLogicCircuitState { Id = id, Color = b.readByte() });
+                b.skipBytes(3);
                 // A repeated id overwrites the earlier value.
                 c.Circuits[id] = s;
+            }
+            foreach(SOLNOTECScreenLogicBody t in c.Bodies) {
+                bool on;
+                if(c.Circuits.TryGetValue(t.CircuitId, out on)) {
+                    t.Status = on;
+                }
             }
             // Chemistry is read only when sixteen bytes are left; otherwise pH, ORP and salt stay
             // zero.
@@ -89,5 +103,17 @@ namespace SOLNOTEC.Devices
         {
             return string.Format("S:{0} A:{1} B:", State, AirTemp) + string.Join(", ", Bodies.Select(b => b.ToString()).ToArray()) + ", C:" + string.Join(", ", Circuits.Select(c => string.Format("{0}={1}", c.Key, c.Value)).ToArray());
         }
+    }
+
+    /// <summary>
+    /// One circuit record of a status reply.
+    /// </summary>
+    public class SOLNOTECScreenLogicCircuitState
+    {
+        int _id = 0;
+        int _color = 0;
+
+        public int Id { get { return _id;} set { _id = value; } }
+        public int Color { get { return _color;} set { _color = value; } }
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.CrestronIO;
-using Crestron.SimplSharp.Reflection;
 
 namespace SOLNOTEC.License
 {
@@ -79,7 +77,7 @@ namespace SOLNOTEC.License
             foreach(string h in homeVersion) {
                 // Expects text such as "Home xyz - 2.8001.12"; the second and third numbers become
                 // major and minor.
-                match = Regex.Match(response ?? string.Empty, Regex.Escape(h) + "\\s+([^\\s]*)\\s*[-]\\s*([0-9]+)[.]([0-9]+)[.]([0-9]+)");
+                match = Regex.Match(response ?? string.Empty, h + "\\s+([^\\s]*)\\s*[-]\\s*([0-9]+)[.]([0-9]+)[.]([0-9]+)");
                 if(match.Success) { break; }
             }
             return match;

@@ -58,20 +58,20 @@ namespace SOLNOTEC.License
         {
             onConsole?.Invoke("SOLNOTECLicenseFiles.entryName " + sku + "," + id + "," + version + "," + bundle);
             // Fields are joined by '~'; parse relies on the key being first and the sku second.
-            string name = string.Format("{0}~{1}~{2}", fileKey(key), '~', sku);
+            string name = string.Format("{0}~{1}", fileKey(key), sku);
             string fileId = SOLNOTECLicenseFiles.fileId(id);
             string fileVersion = SOLNOTECLicenseFiles.fileVersion(version);
             string fileBundle = isBundle(bundle) ? bundle : string.Empty;
             // A bundle entry also carries id and version fields even when they are empty, so parse
             // finds the bundle in the fifth field.
             if(fileBundle != string.Empty) {
-                return string.Format("{0}~{1}~{2}~{3}~{4}", name, '~', fileId, '~', fileVersion, '~', fileBundle);
+                return string.Format("{0}~{1}~{2}~{3}", name, fileId, fileVersion, fileBundle);
             }
             if(fileVersion != string.Empty) {
-                return string.Format("{0}~{1}~{2}~{3}~{4}", name, '~', fileId, '~', fileVersion);
+                return string.Format("{0}~{1}~{2}", name, fileId, fileVersion);
             }
             if(fileId != string.Empty) {
-                return string.Format("{0}~{1}~{2}", name, '~', fileId);
+                return string.Format("{0}~{1}", name, fileId);
             }
             return name;
         }
