@@ -399,7 +399,7 @@ namespace SOLNOTEC.Devices
                         break;
                     // Version and config are requested only after a successful login; config then
                     // drives status, client registration and equipment polling.
-                    case 28:                                        // loginSuccessful
+                    case mLogin + 1:                                // 28, loginSuccessful
                         isLoggedIn = true;
                         send(mVersion, null);
                         send(mConfig, toBytes(new[] { 0, 0 }));
@@ -441,7 +441,7 @@ namespace SOLNOTEC.Devices
                         break;
                     // A pong after a period offline marks the tree available again, but only once
                     // it has been composed.
-                    case 17:                                        // ponged
+                    case mPing + 1:                                 // 17, ponged
                         answerTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                         if (isLoaded && !Controller.isAvailable)
                         {
