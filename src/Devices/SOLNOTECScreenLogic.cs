@@ -363,7 +363,7 @@ namespace SOLNOTEC.Devices
                     var length = BitConverter.ToInt32(received.GetRange(4, 4).ToArray(), 0);
                     if (length < 0 || length > 1024 * 1024)
                     {
-                        /// stream out of sync; drop it
+                        // stream out of sync; drop it
                         received.Clear();
                         return;
                     }
@@ -536,21 +536,21 @@ namespace SOLNOTEC.Devices
             {
                 var controller = Controller.Capabilities.poolController;
 
-                /// held devices stay referenced by ID across recomposes
+                // held devices stay referenced by ID across recomposes
                 var existing = controller.parts.Concat(controller.pools.SelectMany(p => p)).ToDictionary(p => p.ID);
                 var existingPools = controller.pools.ToDictionary(p => p.ID);
                 // Refreshers are rebuilt with the parts, so none holds a device that is no longer
                 // in the tree.
                 refreshers.Clear();
 
-                /// one pool per status body, in order
+                // one pool per status body, in order
                 var pools = new List<SOLNOTECBaseDevice>();
                 // Pool count follows the status bodies; composeBody is called per index with the
                 // held pools.
                 for (int index = 0; index < Status.Bodies.Count; index++)
                     pools.Add(composeBody(index, existingPools, existing));
 
-                /// one part per configured circuit, then the equipment parts
+                // one part per configured circuit, then the equipment parts
                 var parts = new List<SOLNOTECBaseDevice>();
                 foreach (var circuit in Config.Circuits.Where(c => c.isShown))
                     parts.Add(composeCircuit(circuit, existing));
@@ -605,7 +605,7 @@ namespace SOLNOTEC.Devices
         {
             var part = device.Capabilities.poolPart;
             return part == null ? "" : string.Join("|",
-                part.values.Select((SOLNOTECPoolPartValue v) => string.Format("{0}:{1:F1}:{2}:{3}",
+                part.values.Select(v => string.Format("{0}:{1:F1}:{2}:{3}",
                     v.name, v.number, v.boolean, v.text)));
         }
 
@@ -616,7 +616,7 @@ namespace SOLNOTEC.Devices
             {
                 if (!isLoaded) return;
                 var controller = Controller.Capabilities.poolController;
-                foreach (var device in new[] { (SOLNOTECBaseDevice)Controller }
+                foreach (var device in new[] { Controller }
                     .Concat(controller.parts)
                     .Concat(controller.pools)
                     .Concat(controller.pools.SelectMany(p => p)))
@@ -634,7 +634,7 @@ namespace SOLNOTEC.Devices
             Dictionary<string, SOLNOTECBaseDevice> existing)
         {
             SOLNOTECBaseDevice existingDevice;
-            var d = existing.TryGetValue (id, out existingDevice ) ? existingDevice as SOLNOTECPoolPartDevice : null;
+            var d = existing.TryGetValue(id, out existingDevice) ? existingDevice as SOLNOTECPoolPartDevice : null;
             if (d == null) d = new SOLNOTECPoolPartDevice { ID = id, Manufacturer = "Pentair", Model = "Pool Controller" };
             d.Name = name;
             // New or reused parts take the controller's current availability; before a controller
@@ -709,7 +709,7 @@ namespace SOLNOTEC.Devices
                 // the list reuses the final reading.
                 actual.number = Status.Temperatures[Math.Min(index, Status.Temperatures.Count - 1)];
                 status.text = Status.Bodies[index].IsHeating ? Config.Heaters[Math.Min(index, Config.Heaters.Count - 1)].Status : "Off";
-                slider.text = $"{arrange[Status.Bodies[index].HeatMode]}";
+                slider.text = arrange[Status.Bodies[index].HeatMode];
             };
             refreshers[device.ID]();
 
