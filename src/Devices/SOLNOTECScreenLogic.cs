@@ -460,14 +460,14 @@ namespace SOLNOTEC.Devices
         /// <summary>The login payload.</summary>
         static byte[] loginPayload()
         {
-            var ts = new SOLNOTECScreenLogicWriter();
-            ts.write(354);
-            ts.write(0);
-            ts.write("NodeOS");
-            ts.write(16);
-            ts.write(new byte[16]);
-            ts.write(2);
-            return ts.toArray();
+            var writer = new SOLNOTECScreenLogicWriter();
+            writer.write(354);
+            writer.write(0);
+            writer.write("NodeOS");
+            writer.write(16);
+            writer.write(new byte[16]);
+            writer.write(2);
+            return writer.toArray();
         }
 
         void load(bool reconfigured)
@@ -634,28 +634,27 @@ namespace SOLNOTEC.Devices
             Dictionary<string, SOLNOTECBaseDevice> existing)
         {
             SOLNOTECBaseDevice existingDevice;
-            var d = existing.TryGetValue(id, out existingDevice) ? existingDevice as SOLNOTECPoolPartDevice : null;
-            if (d == null) d = new SOLNOTECPoolPartDevice { ID = id, Manufacturer = "Pentair", Model = "Pool Controller" };
-            d.Name = name;
+            var device = existing.TryGetValue(id, out existingDevice) ? existingDevice as SOLNOTECPoolPartDevice : null;
+            if (device == null) device = new SOLNOTECPoolPartDevice { ID = id, Manufacturer = "Pentair", Model = "Pool Controller" };
+            device.Name = name;
             // New or reused parts take the controller's current availability; before a controller
             // exists they start available.
-            d.isAvailable = Controller?.isAvailable ?? true;
-            d.Capabilities.poolPart.type = type;
+            device.isAvailable = Controller?.isAvailable ?? true;
+            device.Capabilities.poolPart.type = type;
             // Values are added again by each compose, so a reused part starts empty.
-            d.Capabilities.poolPart.values.Clear();
-            d.Capabilities.poolPart.properties.Clear();
-            return d;
+            device.Capabilities.poolPart.values.Clear();
+            device.Capabilities.poolPart.properties.Clear();
+            return device;
         }
 
         /// <summary>A pool body's pump part: on/off through the body circuit.</summary>
         /// <param name="existing">Held devices keyed by ID, for identity across refreshes.</param>
-
-        SOLNOTECBaseDevice composePump(int index, string d, bool spa,
+        SOLNOTECBaseDevice composePump(int index, string bodyName, bool spa,
             Dictionary<string, SOLNOTECBaseDevice> existing)
         {
             SOLNOTECScreenLogicCircuit circuit = Config.Circuits.FirstOrDefault(c => c.Id == Status.Bodies[index].CircuitId);
 
-            var device = part(string.Format("B{0}", index), d + " Pump", SOLNOTECPoolPartPartType.FilterPump, existing);
+            var device = part(string.Format("B{0}", index), bodyName + " Pump", SOLNOTECPoolPartPartType.FilterPump, existing);
             var poolPart = device.Capabilities.poolPart;
 
             // The pump is settable only when a config circuit matches the body's circuit id;
@@ -670,10 +669,10 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>A heater part: target (settable), actual, and status from the heat mode.</summary>
-        SOLNOTECBaseDevice composeHeater(int index, string d,
+        SOLNOTECBaseDevice composeHeater(int index, string bodyName,
             Dictionary<string, SOLNOTECBaseDevice> existing)
         {
-            var device = part(string.Format("H{0}", index), d + " Heater", SOLNOTECPoolPartPartType.Heater, existing);
+            var device = part(string.Format("H{0}", index), bodyName + " Heater", SOLNOTECPoolPartPartType.Heater, existing);
             var poolPart = device.Capabilities.poolPart;
 
             var target = poolPart.addValue("Target", SOLNOTECPoolValueKind.Number, SOLNOTECPoolPartRenderHint.SetpointTarget, null, true);
