@@ -11,7 +11,7 @@ namespace SOLNOTEC.License
     {
         static int _major = 0;
         static int _minor = 0;
-        static int _build = 0;
+        static int _attempts = 0;
         public static Action<string> onConsole;
         public static Action<string, Exception> onException;
         static readonly object _lock = new object();
@@ -49,9 +49,9 @@ namespace SOLNOTEC.License
         _loadVersion()
         {
             // At most three attempts; after that an unread version stays empty for good.
-            if(_version != string.Empty || _build >= 3) { return; }
-            _build++;
-            onConsole?.Invoke(string.Format("SendControlSystemCommand {0}", _build));
+            if(_version != string.Empty || _attempts >= 3) { return; }
+            _attempts++;
+            onConsole?.Invoke(string.Format("SendControlSystemCommand {0}", _attempts));
             try {
                 string response = string.Empty;
                 bool success = CrestronConsole.SendControlSystemCommand("showenv", ref response);
