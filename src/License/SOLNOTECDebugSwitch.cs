@@ -17,8 +17,8 @@ namespace SOLNOTEC.License
         string _module = string.Empty;
         bool _atStart = false;
         string _driverVersion = "sim";
-        SOLNOTECFileFlag _symbol = null;
-        SOLNOTECFileFlag _install = null;
+        SOLNOTECFileFlag _driverFlag = null;
+        SOLNOTECFileFlag _sharedFlag = null;
 
         public Action<bool> onChanged;
         public Action<string, Exception> onException;       // From the file flags
@@ -53,8 +53,8 @@ namespace SOLNOTEC.License
             // Stops the flag watchers before the logger so no change arrives after logging has
             // stopped.
             onConsole?.Invoke("Dispose");
-            _symbol?.Dispose();
-            _install?.Dispose();
+            _driverFlag?.Dispose();
+            _sharedFlag?.Dispose();
             Logger?.Stop();
         }
 
@@ -73,9 +73,9 @@ namespace SOLNOTEC.License
             }
             // One flag is named after the driver assembly, the other is shared by all drivers
             // using this switch.
-            _symbol = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cControl, driver);
-            _install = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cControl, SOLNOTECLicensePaths.cDebugSwitch);
-            SOLNOTECFileFlag[] flags = new SOLNOTECFileFlag[] { _symbol, _install };
+            _driverFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cControl, driver);
+            _sharedFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cControl, SOLNOTECLicensePaths.cDebugSwitch);
+            SOLNOTECFileFlag[] flags = new SOLNOTECFileFlag[] { _driverFlag, _sharedFlag };
             foreach(SOLNOTECFileFlag f in flags) {
                 // Handlers are attached before Start so the first state a flag reports is not
                 // lost.
@@ -100,7 +100,7 @@ namespace SOLNOTEC.License
         {
             onConsole?.Invoke("SOLNOTECDebugSwitch._onChanged");
             // With atStart the switch can never turn off.
-            bool flagSet = (_atStart || ((_symbol?.isSet) ?? false) || ((_install?.isSet) ?? false));
+            bool flagSet = _atStart || (_driverFlag?.isSet ?? false) || (_sharedFlag?.isSet ?? false);
             // Nothing happens unless the state actually changes, so repeat events from both flags
             // are ignored.
             if(flagSet == isOn) { return; }
