@@ -75,23 +75,23 @@ namespace SOLNOTEC.Devices
             c._setEquipment(b.readInt());
             // A string is read here only to move past it.
             b.readString();
-            int n = b.readInt();
+            int circuitCount = b.readInt();
             // Stops early once the buffer reports a failed read, so a short reply gives a shorter
             // list instead of empty circuits.
-            for(int i = 0; i < n && b.readOk(); i++) {
-                SOLNOTECScreenLogicCircuit s = new SOLNOTECScreenLogicCircuit();
-                s.Id = b.readInt();
-                s.Name = b.readString();
+            for(int i = 0; i < circuitCount && b.readOk(); i++) {
+                SOLNOTECScreenLogicCircuit circuit = new SOLNOTECScreenLogicCircuit();
+                circuit.Id = b.readInt();
+                circuit.Name = b.readString();
                 // The byte before Function is read only to move past it.
                 b.readByte();
-                s.Function = b.readByte();
-                s.Interface = b.readByte();
+                circuit.Function = b.readByte();
+                circuit.Interface = b.readByte();
                 // Each circuit ends with fixed fields and a string that are skipped; the sizes
                 // must match the reply exactly or every later circuit shifts.
                 b.skipBytes(5);
                 b.skipString();
                 b.skipBytes(2);
-                c.Circuits.Add(s);
+                c.Circuits.Add(circuit);
             }
             return c;
         }

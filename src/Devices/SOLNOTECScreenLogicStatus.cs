@@ -53,37 +53,37 @@ namespace SOLNOTEC.Devices
             // Seven bytes after the freeze byte are skipped to reach the air temperature.
             b.skipBytes(7);
             c._setAirTemp(b.readInt());
-            int n = b.readInt();
+            int bodyCount = b.readInt();
             // Every body record is read so the position stays right, but only the first two are
             // kept.
-            for(int i = 0; i < n; i++) {
-                SOLNOTECScreenLogicBody t = new SOLNOTECScreenLogicBody();
-                t.Type = b.readInt();
-                t.Temperature = b.readInt();
-                t.HeatState = b.readInt();
-                t.Setpoint = b.readInt();
-                t.CoolSetpoint = b.readInt();
-                t.HeatMode = b.readInt();
+            for(int i = 0; i < bodyCount; i++) {
+                SOLNOTECScreenLogicBody body = new SOLNOTECScreenLogicBody();
+                body.Type = b.readInt();
+                body.Temperature = b.readInt();
+                body.HeatState = b.readInt();
+                body.Setpoint = b.readInt();
+                body.CoolSetpoint = b.readInt();
+                body.HeatMode = b.readInt();
                 if(i < 2) {
-                    c.Bodies.Add(t);
+                    c.Bodies.Add(body);
                 }
             }
-            int p = b.readInt();
+            int circuitCount = b.readInt();
             // Each circuit record is twelve bytes; the loop stops once a whole record no longer
             // fits, whatever the count says.
-            for(int i = 0; i < p && b.position() + 12 <= d.Length; i++) {
+            for(int i = 0; i < circuitCount && b.position() + 12 <= d.Length; i++) {
                 int id = b.readInt();
-                bool s = b.readInt() != 0;
+                bool isOn = b.readInt() != 0;
                 // The first of the four bytes after the state is the colour.
                 c.CircuitArray.Add(new SOLNOTECScreenLogicCircuitState { Id = id, Color = b.readByte() });
                 b.skipBytes(3);
                 // A repeated id overwrites the earlier value.
-                c.Circuits[id] = s;
+                c.Circuits[id] = isOn;
             }
-            foreach(SOLNOTECScreenLogicBody t in c.Bodies) {
+            foreach(SOLNOTECScreenLogicBody body in c.Bodies) {
                 bool on;
-                if(c.Circuits.TryGetValue(t.CircuitId, out on)) {
-                    t.Status = on;
+                if(c.Circuits.TryGetValue(body.CircuitId, out on)) {
+                    body.Status = on;
                 }
             }
             // Chemistry is read only when sixteen bytes are left; otherwise pH, ORP and salt stay
