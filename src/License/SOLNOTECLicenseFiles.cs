@@ -2,7 +2,6 @@ using SOLNOTEC.Support;
 using Crestron.SimplSharp;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Tracing;
 using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
